@@ -1,0 +1,51 @@
+using GALREVAN.Framework.Business;
+using GALREVAN.Framework.Common;
+using GALREVAN.NewsMng.Business;
+using GALREVAN.NewsMng.Business.Interceptors;
+using GALREVAN.NewsMng.Business.Models;
+using GALREVAN.NewsMng.Business.Models.ArticleObjectRelations;
+using GALREVAN.SearchService.Business;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace GALREVAN.News.Business.Interceptors
+{
+    /// <summary>
+    /// Runs after article-category links are deleted, receiving the removed links for one
+    /// application.
+    /// </summary>
+    public class IndexArticleAfterDeleteRelation
+        : IArticleCategoryRelationAfterDeleteInterceptor
+    {
+        private readonly IArticleRepository _articleRepository;
+        private readonly ISearchObjectService<ArticleBaseModel> _searchObjectArticleService;
+        /// <summary>
+        /// Defaults to 99 and keeps that value unless set through the property.
+        /// </summary>
+        public int Order { get; set; } = 99;
+        
+        public IndexArticleAfterDeleteRelation(IArticleRepository articleRepository,
+            ISearchObjectService<ArticleBaseModel> searchObjectArticleService,
+            int order)
+        {
+            _searchObjectArticleService = searchObjectArticleService;
+            _articleRepository = articleRepository;
+        }
+        
+        public async Task Intercept(Guid applicationId, IEnumerable<ArticleObjectRelationResponseModel> ArticleRelationModel,
+            RequestUser actor)
+        {
+            // Select is deferred, so Any and the repository query each enumerate the incoming
+            // links again.
+            IEnumerable<Guid> listArticleId = ArticleRelationModel.Select(x => x.ArticleId);
+            if (listArticleId != null && listArticleId.Any())
+            {
+                // Loads the articles named by the removed links; nothing is queued for indexing
+                // here.
+                await _articleRepository.ListAllAsync(applicationId, new ArticleQueryModel() { ListId = listArticleId });
+            }
+        }
+    }
+}
