@@ -1,5 +1,4 @@
 using GALREVAN.NotificationService.Sender;
-using GALREVAN.Portal.Common;
 using GALREVAN.EmailService.Business;
 using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Entities;
@@ -8,10 +7,8 @@ using GALREVAN.Identity.Business;
 using GALREVAN.Identity.DB.Entities;
 using GALREVAN.Identity.Models.Models;
 using GALREVAN.Identity.Models.UserModels;
-using GALREVAN.NewsMng.Business.Helpers;
 using GALREVAN.NewsMng.Business.Models;
 using GALREVAN.News.Business.Helper;
-using GALREVAN.NotificationService.Common;
 using GALREVAN.NotificationService.Models;
 using System.Text;
 using Microsoft.AspNetCore.Hosting;
@@ -106,7 +103,7 @@ namespace GALREVAN.News.Business
             if (!string.IsNullOrEmpty(model.WorkflowState))
             {
                 var role = roles.SingleOrDefault(x => x.Code == actor.ListRoles[0]);
-                var articleTitle = NewsHelper.StripHtml(model.Title);
+                var articleTitle = NewHelper.StripHtml(model.Title);
 
 
                 if (model.WorkflowState == "Chờ TPP PV duyệt")
@@ -268,7 +265,7 @@ namespace GALREVAN.News.Business
         }
         public virtual async Task<string> GenerateEmailTitle(ArticleBaseModel newEntity)
         {
-            var articleTitle = NewsHelper.StripHtml(newEntity.Title);
+            var articleTitle = NewHelper.StripHtml(newEntity.Title);
             var news = newEntity.Type == "news-article" ? "BÁO ĐIỆN TỬ" : (newEntity.Type == "newspaper-article" ? "BÁO IN" : "");
             var subject = "THÔNG BÁO XỬ LÝ TIN BÀI " + news + ": " + articleTitle;
             return subject;

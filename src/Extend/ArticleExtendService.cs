@@ -13,7 +13,6 @@ using GALREVAN.NewsMng.Business;
 using GALREVAN.NewsMng.Business.Models;
 using GALREVAN.NewsMng.Entities;
 using GALREVAN.NewsMng.SearchBusiness;
-using GALREVAN.Portal.Common;
 using GALREVAN.SearchService.Business;
 using GALREVAN.TrackingMng.Business;
 using System.Text;

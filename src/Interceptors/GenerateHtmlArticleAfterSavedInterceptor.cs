@@ -1,7 +1,6 @@
 using Hangfire;
 using Newtonsoft.Json;
 using GALREVAN.Framework.Business;
-using GALREVAN.Framework.Business.Interceptors;
 using GALREVAN.Framework.Cache;
 using GALREVAN.FileManagementService.Business;
 using GALREVAN.FileManagementService.Entities;

@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Hangfire;
 using GALREVAN.Framework.Business;
-using GALREVAN.Framework.Business.Interceptors;
 using GALREVAN.Framework.Cache;
 using GALREVAN.Framework.Entities.Enums;
 using GALREVAN.Framework.Entities.Metadata.Extensions;

@@ -5,18 +5,13 @@ using GALREVAN.FileManagementService.Entities;
 using GALREVAN.FileManagementService.Models;
 using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Cache;
-using GALREVAN.Framework.Common.Constants;
-using GALREVAN.Framework.Common.Utilities;
 using GALREVAN.Framework.Entities.Metadata.Extensions;
 using GALREVAN.Framework.Logging;
 using GALREVAN.NewsMng.Business.Interceptors;
 using GALREVAN.NewsMng.Business.Models;
 using GALREVAN.NewsMng.Business.Models.ArticleObjectRelations;
 using GALREVAN.News.Business.Helper;
-using GALREVAN.Portal.Common.Constants;
-using GALREVAN.Framework.SignalRUtils;
 using GALREVAN.PortalMng.Business;
-using GALREVAN.News.Business.Constant;
 
 namespace GALREVAN.News.Business.Interceptors
 {

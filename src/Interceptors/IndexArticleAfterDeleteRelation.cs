@@ -28,7 +28,7 @@ namespace GALREVAN.News.Business.Interceptors
         
         public IndexArticleAfterDeleteRelation(IArticleRepository articleRepository,
             ISearchObjectService<ArticleBaseModel> searchObjectArticleService,
-            int order)
+            int order = 99)
         {
             _searchObjectArticleService = searchObjectArticleService;
             _articleRepository = articleRepository;

@@ -26,7 +26,7 @@ namespace GALREVAN.News.Business.Interceptors
 
         public IndexArticleAfterSaveRelation(IArticleRepository articleRepository,
             ISearchObjectService<ArticleBaseModel> searchObjectArticleService,
-            int order)
+            int order = 99)
         {
             _articleRepository = articleRepository;
             _searchObjectArticleService = searchObjectArticleService;

@@ -1,6 +1,5 @@
 using Hangfire;
 using GALREVAN.Framework.Business;
-using GALREVAN.Framework.Business.Interceptors;
 using GALREVAN.Framework.Hangfire;
 using GALREVAN.News.Business.Helper;
 using GALREVAN.NewsMng.Business;

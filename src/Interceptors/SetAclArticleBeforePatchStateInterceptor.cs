@@ -1,4 +1,3 @@
-using GALREVAN.Framework.Business.Interceptors;
 using GALREVAN.Framework.Business;
 using GALREVAN.NewsMng.Business;
 using GALREVAN.NewsMng.Business.Models;

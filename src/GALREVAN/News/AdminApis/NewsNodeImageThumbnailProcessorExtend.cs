@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using GALREVAN.Portal.ImageCommon;
 using GALREVAN.Framework.Images;
 using System.IO;
-using GALREVAN.Framework.Common.Utils;
 using GALREVAN.FileManagementService.Business;
 using GALREVAN.FileManagementService.ImageThumbnailGenerator;
 using GALREVAN.FileManagementService.ImageThumbnailGenerator.Implement;
@@ -14,6 +13,8 @@ using System;
 
 namespace GALREVAN.News.AdminApis
 {
+    using NodeImageThumbnailProcessor = GALREVAN.FileManagementService.ImageThumbnailGenerator.Implement.NodeImageThumbnailProcessor;
+
     public class NewsNodeImageThumbnailProcessorExtend : NewsNodeImageThumbnailProcessor, INodeImageThumbnailProcessor
     {
         private readonly IImageThumbnailProcessor _imageThumbnailProcessor;

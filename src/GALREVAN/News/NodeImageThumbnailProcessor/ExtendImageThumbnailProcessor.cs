@@ -1,4 +1,3 @@
-using GALREVAN.Framework.Common.Utils;
 using GALREVAN.Framework.Images;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats;
