@@ -55,7 +55,7 @@ namespace GALREVAN.News.Business
                         {
                             break;
                         }
-                        data.ForEach(async x => await ActionRequest(x.Uri, appId));
+                        foreach (var x in data) await ActionRequest(x.Uri, appId);
 
                         break;
                     case "homepage":

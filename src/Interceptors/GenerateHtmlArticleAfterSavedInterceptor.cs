@@ -51,9 +51,9 @@ namespace GALREVAN.News.Business.Interceptors
             if (updatedNodeEntity.MetadataContentObj != null
                 && updatedNodeEntity.MetadataContentObj.Any())
             {
-                // Throws when the IsHotFixed meta field is absent or not "true"/"false", so any
-                // article with metadata must carry a parseable value.
-                IsHotFixed = bool.Parse(updatedNodeEntity.MetadataContentObj.GetMetaFieldValue(nameof(IsHotFixed)));
+                // An absent IsHotFixed meta field means not hot-fixed; a value other than
+                // "true"/"false" throws.
+                IsHotFixed = bool.Parse(updatedNodeEntity.MetadataContentObj.GetMetaFieldValue(nameof(IsHotFixed)) ?? bool.FalseString);
             }
             #endregion
 

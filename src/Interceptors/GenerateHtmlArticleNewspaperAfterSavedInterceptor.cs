@@ -70,7 +70,7 @@ namespace GALREVAN.News.Business.Interceptors
                         portalSettings));
             }
 
-            var typeSysParam = updatedNodeEntity.MetadataContentObjs.GetMetaFieldValue("TypeSysParam");
+            var typeSysParam = updatedNodeEntity.MetadataContentObjs.GetMetaFieldValue("TypeSysParam") ?? string.Empty;
 
             var dictNewspaper = new Dictionary<string, string>
             {

@@ -1,3 +1,4 @@
+using Hangfire;
 using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common;
 using GALREVAN.NewsMng.Business;
@@ -13,8 +14,8 @@ using System.Threading.Tasks;
 namespace GALREVAN.News.Business.Interceptors
 {
     /// <summary>
-    /// Runs after article-category links are deleted, receiving the removed links for one
-    /// application.
+    /// Runs after article-category links are deleted and queues a search index refresh for the
+    /// articles of the removed links.
     /// </summary>
     public class IndexArticleAfterDeleteRelation
         : IArticleCategoryRelationAfterDeleteInterceptor
@@ -42,9 +43,10 @@ namespace GALREVAN.News.Business.Interceptors
             IEnumerable<Guid> listArticleId = ArticleRelationModel.Select(x => x.ArticleId);
             if (listArticleId != null && listArticleId.Any())
             {
-                // Loads the articles named by the removed links; nothing is queued for indexing
-                // here.
-                await _articleRepository.ListAllAsync(applicationId, new ArticleQueryModel() { ListId = listArticleId });
+                // Loads the articles named by the removed links and queues them for indexing, so
+                // the index drops the removed categories.
+                var listArticle = await _articleRepository.ListAllAsync(applicationId, new ArticleQueryModel() { ListId = listArticleId });
+                BackgroundJob.Enqueue(() => _searchObjectArticleService.IndexAsync(applicationId, listArticle));
             }
         }
     }
