@@ -177,13 +177,13 @@ namespace GALREVAN.PersonalizationService.Entities
         public Guid Id { get; set; }
         public Guid ApplicationId { get; set; }
         public Guid? OwnerId { get; set; }
-        public string Name { get; set; }
-        public string LinkUrl { get; set; }
+        public string? Name { get; set; }
+        public string? LinkUrl { get; set; }
         public bool IsFavorite { get; set; }
-        public string TagIcon { get; set; }
-        public string TagColor { get; set; }
-        public string LabelsJson { get; set; }
-        public string RelatedObjsJson { get; set; }
+        public string? TagIcon { get; set; }
+        public string? TagColor { get; set; }
+        public string? LabelsJson { get; set; }
+        public string? RelatedObjsJson { get; set; }
         public DateTime CreatedOnDate { get; set; }
         public DateTime LastModifiedOnDate { get; set; }
         public Guid CreatedByUserId { get; set; }
@@ -252,7 +252,7 @@ namespace GALREVAN.PersonalizationService.Business.MyFavorite
 
         public Task<MyFavoriteEntity> FindAsync(Guid applicationId, Guid id)
         {
-            return _dbContext.MyFavorites.AsNoTracking().FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == id);
+            return _dbContext.MyFavorites.FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == id);
         }
 
         public virtual Task<Pagination<MyFavoriteEntity>> GetAllAsync(Guid applicationId, MyFavoriteQueryModel query)
@@ -266,10 +266,11 @@ namespace GALREVAN.PersonalizationService.Business.MyFavorite
             model.ApplicationId = applicationId;
             model.LastModifiedOnDate = DateTime.Now;
             model.LastModifiedByUserId = actorId;
-            if (await FindAsync(applicationId, model.Id) == null)
+            var entity = await FindAsync(applicationId, model.Id);
+            if (entity == null)
                 _dbContext.MyFavorites.Add(model);
             else
-                _dbContext.MyFavorites.Update(model);
+                _dbContext.Entry(entity).CurrentValues.SetValues(model);
             await _dbContext.SaveChangesAsync();
             return model;
         }
