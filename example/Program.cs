@@ -56,3 +56,4 @@ foreach (var mail in outbox)
     Console.WriteLine($"E-mail to {mail.To}: {mail.Subject}");
 
 await app.StopAsync();
+await app.DisposeAsync();

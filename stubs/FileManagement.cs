@@ -243,7 +243,6 @@ namespace GALREVAN.FileManagementService.Business
     public interface IFileRepository
     {
         Task SaveAsync(FileEntity file);
-        Task<FileEntity> FindAsync(Guid applicationId, Guid id);
     }
 
     public class InMemoryFileRepository : IFileRepository
@@ -254,12 +253,6 @@ namespace GALREVAN.FileManagementService.Business
         {
             _files[(file.ApplicationId, file.Id)] = file;
             return Task.CompletedTask;
-        }
-
-        public Task<FileEntity> FindAsync(Guid applicationId, Guid id)
-        {
-            _files.TryGetValue((applicationId, id), out var file);
-            return Task.FromResult(file);
         }
     }
 
