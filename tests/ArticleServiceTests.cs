@@ -113,8 +113,16 @@ public class ArticleServiceTests(PlatformHost host)
     }
 
     [Fact]
-    public async Task CheckLock_UnknownArticleGivesNull()
+    public async Task CheckLock_UnknownArticleGivesNull_AndLogsTheFailedCheck()
     {
-        Assert.Null(await host.Get<IArticleService>().CheckLockAsync(Guid.NewGuid(), Guid.NewGuid(), _actor));
+        var appId = Guid.NewGuid();
+        var id = Guid.NewGuid();
+        var service = host.Get<IArticleService>();
+
+        Assert.Null(await service.CheckLockAsync(appId, id, _actor));
+        await service.LockAsync(appId, id, _actor);
+
+        var log = host.Get<InMemorySqlServerLogRepository>().Entries;
+        await PlatformHost.WaitUntil(() => log.Any(x => x.ApplicationId == appId && x.Message == $"Kiểm tra khóa tin bài {id} - Bởi: anArticleNotFound"));
     }
 }

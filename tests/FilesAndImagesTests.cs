@@ -151,6 +151,7 @@ public class FilesAndImagesTests(PlatformHost host)
         Assert.Equal((64, 16), Size(fromUrl[1]));
         Assert.IsType<JpegFormat>(Image.DetectFormat(fromUrl[0]));
         Assert.True(File.Exists(Path.Combine(output, "images", "2026", "photo.jpg")));
+        Assert.Empty(await host.Get<INodeImageThumbnailProcessor>().GenerateThumbnailAsync(""));
 
         var gif = Path.Combine(host.Root, "anim.gif");
         using (var image = new Image<Rgba32>(50, 50, Color.Red))

@@ -282,7 +282,8 @@ namespace GALREVAN.News.Business.Extend
         {
             var artcicle = await _articleRepository.FindAsync(applicationId, Id);
             // Swaps the article id in the message for its title so the activity log is readable.
-            textMess.Replace(Id.ToString(),artcicle.Title);
+            // An unknown article keeps its id in the message.
+            if (artcicle != null) textMess.Replace(Id.ToString(),artcicle.Title);
             var typeTracking = "Quản trị Tin Bài";
 
             await _loggingService.TrackEventAsync(applicationId, actor, textMess.ToString(), typeTracking);

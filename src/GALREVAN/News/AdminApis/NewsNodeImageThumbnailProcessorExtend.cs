@@ -30,8 +30,8 @@ namespace GALREVAN.News.AdminApis
         }
         public override string BuildThumbnailPath(string imgUrl)
         {
-            // Throws UriFormatException when imgUrl is not an absolute URL, before
-            // GenerateThumbnailAsync reaches its try block, so that error is not caught there.
+            // Throws UriFormatException when imgUrl is not an absolute URL. GenerateThumbnailAsync
+            // does not call it for an empty URL.
             var thumbImgPath = (new Uri(imgUrl)).AbsolutePath;
             if (thumbImgPath.Contains("user-blob"))
             {
@@ -47,7 +47,7 @@ namespace GALREVAN.News.AdminApis
         public override async Task<List<string>> GenerateThumbnailAsync(string imgUrl)
         {
             string fullPath = string.Empty;
-            var relativePath = BuildThumbnailPath(imgUrl);
+            var relativePath = string.IsNullOrEmpty(imgUrl) ? string.Empty : BuildThumbnailPath(imgUrl);
 
             // Legacy data gets the output folder with forward slashes turned into backslashes
             // before the relative path is combined onto it.
