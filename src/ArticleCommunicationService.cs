@@ -102,7 +102,7 @@ namespace GALREVAN.News.Business
             var btvId = btvIds.FirstOrDefault(x => aclString.Contains(x.ToString()));
             if (!string.IsNullOrEmpty(model.WorkflowState))
             {
-                var role = roles.SingleOrDefault(x => x.Code == actor.ListRoles[0]);
+                var role = roles.SingleOrDefault(x => x.Code == actor.ListRoles.FirstOrDefault());
                 var articleTitle = NewHelper.StripHtml(model.Title);
 
 
@@ -117,7 +117,7 @@ namespace GALREVAN.News.Business
                                 listRoles.Add(role1);
                             }
                     }
-                    role = listRoles.SingleOrDefault(x => x.ParentId.HasValue);
+                    role = listRoles.SingleOrDefault(x => x.ParentId.HasValue) ?? role;
                     if (role != null && role.ParentId.HasValue)
                     {
                         var userByRole = await _roleService.ListUsersInRoleAsync(applicationId, role.ParentId ?? Guid.Empty);
@@ -126,7 +126,7 @@ namespace GALREVAN.News.Business
                     icon = "😍";
                     notificationTitle = "Có tin bài mới bạn ơi !!!";
                     msg.Clear();
-                    msg.Append($"{role.Name}: {actor.FullName} đã gửi bản thảo tin bài \"{articleTitle}\". Xem luôn nào!!!");
+                    msg.Append($"{role?.Name}: {actor.FullName} đã gửi bản thảo tin bài \"{articleTitle}\". Xem luôn nào!!!");
                     await HandleAction(applicationId, tppvTheoPhongBanIds.Count > 0 ? tppvTheoPhongBanIds : tppvIds, model, module, notificationTitle, msg, icon, actor, actionType);
                     return;
                 }
@@ -136,7 +136,7 @@ namespace GALREVAN.News.Business
                     icon = "😍";
                     notificationTitle = "Yeah, Xuất bản rồi !!!";
                     msg.Clear();
-                    msg.Append($"{role.Name}: {actor.FullName} đã duyệt xuất bản tin bài \"{articleTitle}\". Xem luôn nào!!!");
+                    msg.Append($"{role?.Name}: {actor.FullName} đã duyệt xuất bản tin bài \"{articleTitle}\". Xem luôn nào!!!");
                     await HandleAction(applicationId, new List<Guid> { model.CreatedByUserId ?? Guid.Empty }, model, module, notificationTitle, msg, icon, actor, actionType);
                     return;
                 }
@@ -147,7 +147,7 @@ namespace GALREVAN.News.Business
                     icon = "😭";
                     notificationTitle = "Bị từ chối rồi !!!";
                     msg.Clear();
-                    msg.Append($"{role.Name}: {actor.FullName} đã từ chối tin bài  \"{articleTitle}\". Xem ngay!");
+                    msg.Append($"{role?.Name}: {actor.FullName} đã từ chối tin bài  \"{articleTitle}\". Xem ngay!");
                     if (model.WorkflowState == "Bị TPP PV trả lại cho PV,CTV" || model.WorkflowState == "Bị TPP TKTS trả lại cho PV,CTV")
                     {
                         await HandleAction(applicationId, new List<Guid> { model.CreatedByUserId ?? Guid.Empty }, model, module, notificationTitle, msg, icon, actor, actionType);
@@ -166,7 +166,7 @@ namespace GALREVAN.News.Business
                 icon = "💥";
                 notificationTitle = "Xử lý tin bài gấp !!!";
                 msg.Clear();
-                msg.Append($"{role.Name}: {actor.FullName} đã chuyển xử lý tin bài \"{articleTitle}\". Xem luôn thôi !!!");
+                msg.Append($"{role?.Name}: {actor.FullName} đã chuyển xử lý tin bài \"{articleTitle}\". Xem luôn thôi !!!");
 
                 if (model.WorkflowState == "Chờ TPP TKTS phân công biên tập" || model.WorkflowState == "Chờ TPP TKTS duyệt")
                 {
@@ -222,7 +222,15 @@ namespace GALREVAN.News.Business
             {
                 foreach (var user in await _userService.ListUsersAsync(applicationId, receivers))
                 {
-                    await _emailService.SendEmail(applicationId, user.Email, subject, emailBody);
+                    // One recipient's failure does not stop the mail to the others.
+                    try
+                    {
+                        await _emailService.SendEmail(applicationId, user.Email, subject, emailBody);
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine(ex.Message);
+                    }
                 }
             }
             catch (Exception ex)

@@ -20,7 +20,7 @@ namespace GALREVAN.News.Business
         {
             _urlMngService = urlMngService;
             _httpClient = httpClient;
-            _httpClient.Timeout = TimeSpan.FromSeconds(30000);
+            _httpClient.Timeout = TimeSpan.FromMilliseconds(30000);
             _cacheService = cacheService;
             _portalSettingService = portalSettingService;
         }
@@ -84,9 +84,9 @@ namespace GALREVAN.News.Business
                 try
                 {
                     Console.WriteLine("Bắt đầu cache URL:" + fullUrl);
-                    var request = new HttpRequestMessage(HttpMethod.Get, fullUrl);
+                    using var request = new HttpRequestMessage(HttpMethod.Get, fullUrl);
                     request.Headers.Add("X-ApplicationId", appId.ToString());
-                    HttpResponseMessage response = await _httpClient.SendAsync(request);
+                    using HttpResponseMessage response = await _httpClient.SendAsync(request);
                     response.EnsureSuccessStatusCode();
                     Console.WriteLine("Hoàn thành cache URL:" + response.StatusCode.ToString());
 

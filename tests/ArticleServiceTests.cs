@@ -73,6 +73,30 @@ public class ArticleServiceTests(PlatformHost host)
     }
 
     [Fact]
+    public async Task SaveArticlesNodes_OnlyMainCategoryIdOrAMissingCategory_StillSaves()
+    {
+        var appId = Guid.NewGuid();
+        var parentId = Guid.NewGuid();
+        var category = new CategoryBaseModel
+        {
+            Id = Guid.NewGuid(), ParentId = parentId, Code = "bong-da", Type = "news-category",
+            CompleteCode = "tin-tuc/the-thao/bong-da", CompleteName = "Tin tức/Thể thao/Bóng đá", CompletePath = $"root/{parentId}/self"
+        };
+        host.Get<InMemoryCategoryRepository>().Save(appId, category);
+        var byId = new ArticleUpdateRequestModel { Id = Guid.NewGuid(), Title = "Theo id", IsBuildRelationForParent = true, MainCategoryId = category.Id, ObjectRelations = null! };
+        var unflagged = Article(category);
+        unflagged.MainCategoryId = category.Id;
+        unflagged.ObjectRelations.First().IsMainCategory = false;
+        var missing = Article(new CategoryBaseModel { Id = Guid.NewGuid(), Code = "da-xoa" });
+
+        await host.Get<IArticleService>().SaveArticlesNodes(appId, new() { byId, unflagged, missing }, false, true, _actor);
+
+        Assert.Equal(new[] { "the-thao" }, await StoredRelationCodes(appId, byId.Id));
+        Assert.Equal(new[] { "bong-da", "the-thao" }, await StoredRelationCodes(appId, unflagged.Id));
+        Assert.Equal(new[] { "da-xoa" }, await StoredRelationCodes(appId, missing.Id));
+    }
+
+    [Fact]
     public async Task CheckLock_LocksForTheFirstUser_UnlocksForTheHolder_AndExpiresForOthers()
     {
         var appId = Guid.NewGuid();

@@ -90,6 +90,21 @@ public class WorkflowTests(PlatformHost host)
     }
 
     [Fact]
+    public async Task SentForReviewByActorWithoutParentRole_NotifiesTheReporterHeads()
+    {
+        var appId = await host.NewApplicationAsync();
+        var editor = host.AddUser(appId, "btv", "BIEN_TAP_VIEN");
+        var head = host.AddUser(appId, "tppv", "TP_PHONG_VIEN");
+        var article = await NewArticleAsync(appId, editor, "Nháp");
+
+        await PatchAsync(appId, article.Id, "Chờ TPP PV duyệt", editor);
+
+        var notification = await NotificationAsync(appId);
+        Assert.Equal(head.UserId, Assert.Single(notification.Receivers));
+        Assert.Equal("Biên tập viên: User btv đã gửi bản thảo tin bài \"Giá vàng tăng\". Xem luôn nào!!!", notification.Message);
+    }
+
+    [Fact]
     public async Task Published_NotifiesTheCreator()
     {
         var appId = await host.NewApplicationAsync();

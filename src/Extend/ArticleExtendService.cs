@@ -137,17 +137,17 @@ namespace GALREVAN.News.Business.Extend
 
             // When a relation already carries the parent code, the relations are saved unchanged,
             // so repeated saves do not add duplicate parent links.
-            if (updatedArticleEntity.ObjectRelations.Any(x => x.ObjectCode == categoryParentCode))
+            if (updatedArticleEntity.ObjectRelations?.Any(x => x.ObjectCode == categoryParentCode) == true)
             {
                 await base.HandleSaveArticleRelations(applicationId, updatedArticleEntity, replaceCurrentRelations, actor);
             }
             else
             {
-                // Only categories with a real parent get the extra relation. A root category saves
-                // its relations as they are.
-                if (category.ParentId != null && category.ParentId != Guid.Empty)
+                // Only categories with a real parent get the extra relation. A root or missing
+                // category saves its relations as they are.
+                if (category?.ParentId != null && category.ParentId != Guid.Empty)
                 {
-                    var rels = updatedArticleEntity.ObjectRelations.ToList();
+                    var rels = updatedArticleEntity.ObjectRelations?.ToList() ?? new List<ArticleObjectRelation>();
                     var catCodePath = category.CompleteName.Split("/");
                     // Takes the second-to-last segment of CompleteName and of CompletePath. This
                     // relies on the name, path and code paths having the same depth as
@@ -158,8 +158,8 @@ namespace GALREVAN.News.Business.Extend
                     var categoryParentIdFromPath = categoryParentCodePath[categoryParentCodePath.Length - 2];
 
                     // The parent relation is never the main category, and it copies its publish
-                    // window and flags from the main relation. That means mainCategoryRelation
-                    // must be present at this point.
+                    // window and flags from the main relation, or leaves them empty when only
+                    // MainCategoryId names the category.
                     var newRelation = new ArticleObjectRelation
                     {
                         ArticleId = updatedArticleEntity.Id,
@@ -167,11 +167,11 @@ namespace GALREVAN.News.Business.Extend
                         ObjectCode = categoryParentCode,
                         RelationType = "Article-Category",
                         IsMainCategory = false,
-                        PublishOnDate = mainCategoryRelation.PublishOnDate,
-                        PublishEndDate = mainCategoryRelation.PublishEndDate,
-                        RelatedObj = mainCategoryRelation.RelatedObj,
-                        PublishStartDate = mainCategoryRelation.PublishStartDate,
-                        IsPublish = mainCategoryRelation.IsPublish,
+                        PublishOnDate = mainCategoryRelation?.PublishOnDate,
+                        PublishEndDate = mainCategoryRelation?.PublishEndDate,
+                        RelatedObj = mainCategoryRelation?.RelatedObj,
+                        PublishStartDate = mainCategoryRelation?.PublishStartDate,
+                        IsPublish = mainCategoryRelation?.IsPublish,
                         RelatedObj2 = new RelatedObj
                         {
                             ObjectId = categoryParentIdFromPath,
