@@ -133,10 +133,12 @@ public class CachedPagesTests(PlatformHost host)
         edited.PublishStartDate = DateTime.UtcNow.AddMinutes(-1);
 
         await AfterSavedAsync(appId, article, edited);
+        edited.MetadataContentObj.Add(new MetaField { FieldName = "IsHotFixed", FieldValues = "" });
+        await AfterSavedAsync(appId, article, edited);
         await Task.Delay(1000);
         Assert.Empty(Requests(appId));
 
-        edited.MetadataContentObj.Add(new MetaField { FieldName = "IsHotFixed", FieldValues = "True" });
+        edited.MetadataContentObj[1].FieldValues = "True";
         await AfterSavedAsync(appId, article, edited);
         await WaitForRequests(appId, $"GET {article.SeoUri}?cache=1", "GET /the-thao?cache=1");
     }

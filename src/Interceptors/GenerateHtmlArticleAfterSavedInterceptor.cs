@@ -51,9 +51,9 @@ namespace GALREVAN.News.Business.Interceptors
             if (updatedNodeEntity.MetadataContentObj != null
                 && updatedNodeEntity.MetadataContentObj.Any())
             {
-                // An absent IsHotFixed meta field means not hot-fixed; a value other than
-                // "true"/"false" throws.
-                IsHotFixed = bool.Parse(updatedNodeEntity.MetadataContentObj.GetMetaFieldValue(nameof(IsHotFixed)) ?? bool.FalseString);
+                // An absent or empty IsHotFixed meta field, or one that is not "true"/"false",
+                // means not hot-fixed.
+                bool.TryParse(updatedNodeEntity.MetadataContentObj.GetMetaFieldValue(nameof(IsHotFixed)), out IsHotFixed);
             }
             #endregion
 

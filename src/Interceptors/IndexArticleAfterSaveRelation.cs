@@ -30,6 +30,7 @@ namespace GALREVAN.News.Business.Interceptors
         {
             _articleRepository = articleRepository;
             _searchObjectArticleService = searchObjectArticleService;
+            Order = order;
         }
         
         public async Task Intercept(Guid applicationId, IEnumerable<ArticleObjectRelationResponseModel> oldNodeEntity,
