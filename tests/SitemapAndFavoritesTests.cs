@@ -45,6 +45,8 @@ public class SitemapAndFavoritesTests(PlatformHost host)
         Assert.Equal(new[] { "https://news.test/the-thao" }, Locations(Path.Combine(root, "sitemaps", "categories.xml")));
         Assert.Equal(new[] { "https://news.test/sitemaps/categories.xml", "https://news.test/sitemaps/news-2025-5.xml", "https://news.test/sitemaps/news-2025-3.xml" },
             Locations(Path.Combine(root, "sitemap.xml")));
+        var index = XDocument.Load(Path.Combine(root, "sitemap.xml")).Root!;
+        Assert.Equal(new[] { "sitemapindex", "sitemap" }, index.Elements().Select(x => x.Name.LocalName).Distinct().Prepend(index.Name.LocalName));
     }
 
     [Fact]

@@ -64,26 +64,26 @@ public class SitemapService : ISitemapService
     private async Task GenerateSitemapHomePage()
     {
         XNamespace ns = "http://www.sitemaps.org/schemas/sitemap/0.9";
-        XElement urlset = new XElement(ns + "urlset");
+        // The root sitemap is a sitemap index of the child sitemap files.
+        XElement urlset = new XElement(ns + "sitemapindex");
         List<string> listNeededSiteMapUri = new List<string>();
         listNeededSiteMapUri.Add("/sitemaps/categories.xml");
-        // With no month file written in this run, the root sitemap is saved with an empty urlset,
-        // even though categories.xml exists.
+        // With no month file written in this run, the index still links categories.xml.
         if (_monthsAndYearsInFact.Count > 0)
         {
             foreach (var item in _monthsAndYearsInFact)
             {
                 listNeededSiteMapUri.Add($"/sitemaps/news-{item.year}-{item.month}.xml");
             }
+        }
 
-            foreach (var item in listNeededSiteMapUri)
-            {
-                XElement url = new XElement(ns + "url",
-                    new XElement(ns + "loc", (_domain + item)),
-                    new XElement(ns + "lastmod", DateTime.UtcNow.ToString("yyyy-MM-dd"))
-                );
-                urlset.Add(url);
-            }
+        foreach (var item in listNeededSiteMapUri)
+        {
+            XElement url = new XElement(ns + "sitemap",
+                new XElement(ns + "loc", (_domain + item)),
+                new XElement(ns + "lastmod", DateTime.UtcNow.ToString("yyyy-MM-dd"))
+            );
+            urlset.Add(url);
         }
 
         XDocument sitemapDocument = new XDocument(
@@ -152,7 +152,7 @@ public class SitemapService : ISitemapService
                 Type = "news-article",
                 IsOwner = false,
                 UseSearchEngine = true,
-                PublishDateFrom = new DateTime(monthAndYear.year, monthAndYear.month, 1, 0, 0, 1),
+                PublishDateFrom = new DateTime(monthAndYear.year, monthAndYear.month, 1, 0, 0, 0),
                 PublishDateTo = new DateTime(monthAndYear.year, monthAndYear.month, DateTime.DaysInMonth(monthAndYear.year, monthAndYear.month), 23, 59, 59),
             };
             string filePath = string.Empty;
@@ -169,7 +169,8 @@ public class SitemapService : ISitemapService
                     {
                         XElement url = new XElement(ns + "url",
                         new XElement(ns + "loc", (_domain + article.Uri)),
-                        new XElement(ns + "lastmod", article.LastModifiedOnDate.Value.ToString("yyyy-MM-dd"))
+                        // An article without a modified date is listed without lastmod.
+                        article.LastModifiedOnDate.HasValue ? new XElement(ns + "lastmod", article.LastModifiedOnDate.Value.ToString("yyyy-MM-dd")) : null
                         );
                         urlset.Add(url);
                     }
@@ -190,8 +191,9 @@ public class SitemapService : ISitemapService
                     _monthsAndYearsInFact.Add(monthAndYear);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.WriteLine(ex.Message);
             }
         }
     }
