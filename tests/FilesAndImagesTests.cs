@@ -152,6 +152,11 @@ public class FilesAndImagesTests(PlatformHost host)
         Assert.IsType<JpegFormat>(Image.DetectFormat(fromUrl[0]));
         Assert.True(File.Exists(Path.Combine(output, "images", "2026", "photo.jpg")));
         Assert.Empty(await host.Get<INodeImageThumbnailProcessor>().GenerateThumbnailAsync(""));
+        host.Http.Files["/user-blob/news/2026/photo.jpg"] = host.Http.Files["/bnb_old_data/user-blob/2026/photo.jpg"] = host.Http.Files["/images/2026/photo.jpg"];
+        var fromBlob = await host.Get<INodeImageThumbnailProcessor>().GenerateThumbnailAsync(host.Http.BaseUrl + "/user-blob/news/2026/photo.jpg");
+        var fromOldData = await host.Get<INodeImageThumbnailProcessor>().GenerateThumbnailAsync(host.Http.BaseUrl + "/bnb_old_data/user-blob/2026/photo.jpg");
+        Assert.Equal(Path.Combine(output, "news", "2026", "photo_small.jpg"), fromBlob[0]);
+        Assert.Equal(Path.Combine(output, "bnb_old_data", "2026", "photo_small.jpg"), fromOldData[0]);
 
         var gif = Path.Combine(host.Root, "anim.gif");
         using (var image = new Image<Rgba32>(50, 50, Color.Red))

@@ -31,11 +31,11 @@ namespace GALREVAN.News.AdminApis
         public override string BuildThumbnailPath(string imgUrl)
         {
             // Throws UriFormatException when imgUrl is not an absolute URL. GenerateThumbnailAsync
-            // does not call it for an empty URL.
+            // calls it only for an absolute URL.
             var thumbImgPath = (new Uri(imgUrl)).AbsolutePath;
             if (thumbImgPath.Contains("user-blob"))
             {
-                thumbImgPath = thumbImgPath.Replace("\\user-blob", "").Substring(1);
+                thumbImgPath = thumbImgPath.Replace("/user-blob", "").Substring(1);
             }
             // Keeps only the folder part of the URL path, e.g. "/news/2020/a.jpg" gives
             // "\news\2020" on Windows; the file name is added later by the processor.
@@ -47,17 +47,17 @@ namespace GALREVAN.News.AdminApis
         public override async Task<List<string>> GenerateThumbnailAsync(string imgUrl)
         {
             string fullPath = string.Empty;
-            var relativePath = string.IsNullOrEmpty(imgUrl) ? string.Empty : BuildThumbnailPath(imgUrl);
+            var relativePath = Uri.TryCreate(imgUrl, UriKind.Absolute, out _) ? BuildThumbnailPath(imgUrl) : string.Empty;
 
-            // Legacy data gets the output folder with forward slashes turned into backslashes
-            // before the relative path is combined onto it.
+            // Legacy data gets the output folder with forward slashes turned into the system's
+            // separator before the relative path is combined onto it.
             if (imgUrl.Contains("bnb_old_data"))
             {
                 if (relativePath.Contains("user-blob"))
                 {
-                    relativePath = relativePath.Replace("\\user-blob", "").Substring(1);
+                    relativePath = relativePath.Replace(Path.DirectorySeparatorChar + "user-blob", "").TrimStart(Path.DirectorySeparatorChar);
                 }
-                fullPath = Path.Combine(@_thumbnailConfiguration.OutputFolder.Replace('/', '\\'), relativePath);
+                fullPath = Path.Combine(@_thumbnailConfiguration.OutputFolder.Replace('/', Path.DirectorySeparatorChar), relativePath);
             }
             else
             {
@@ -78,7 +78,7 @@ namespace GALREVAN.News.AdminApis
             }
             catch (System.Exception ex)
             {
-                _logger.LogError("Cannot generate thumb image using image url " + imgUrl + ".", ex);
+                _logger.LogError(ex, "Cannot generate thumb image using image url " + imgUrl + ".");
                 return new List<string>();
             }
 

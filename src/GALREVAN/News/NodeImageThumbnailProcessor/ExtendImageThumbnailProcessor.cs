@@ -60,14 +60,13 @@ namespace GALREVAN.News.NodeImageThumbnailProcessor
                             result.Add(await GenerateThumbnailAsync(image, imageUrl, profile, outputPath));
                         }
                         var rootpath = _configuration.OutputFolder;
-                        // Segments of outputPath found as substrings of the root are dropped and
+                        // Segments of outputPath that are also segments of the root are dropped and
                         // the rest appended to the root. For root "C:\out" and "C:\out\news\2020",
-                        // "C:" and "out" are dropped, giving "C:\out\news\2020". Because the match
-                        // is by substring, any segment such as "o" is dropped too.
+                        // "C:" and "out" are dropped, giving "C:\out\news\2020".
                         var s = outputPath.Split(Path.DirectorySeparatorChar, StringSplitOptions.None);
                         var output = _configuration.OutputFolder;
 
-                        foreach (var item in s.Where(x => !rootpath.Contains(x)))
+                        foreach (var item in s.Where(x => !rootpath.Split(Path.DirectorySeparatorChar).Contains(x)))
                         { 
                         
                             output = System.IO.Path.Combine(output, item);
@@ -229,7 +228,7 @@ namespace GALREVAN.News.NodeImageThumbnailProcessor
                 var output = _configuration.OutputFolder;
                 // Same folder mapping as in GenerateThumbnailsAsync, so the thumbnails and the
                 // saved original land in the same folder.
-                foreach (var item in s.Where(x => !rootpath.Contains(x)))
+                foreach (var item in s.Where(x => !rootpath.Split(Path.DirectorySeparatorChar).Contains(x)))
                 {
 
                     output = System.IO.Path.Combine(output, item);
@@ -278,9 +277,9 @@ namespace GALREVAN.News.NodeImageThumbnailProcessor
 
         public virtual string BuildThumbnailFileName(string imageUrlOrPath, ThumbnailProfile profile, string extension)
         {
-            // Example: "a.jpg" with the profile "small" gives "a_small.jpg"; the original
-            // extension is kept.
-            var imageFileName = Path.GetFileNameWithoutExtension(imageUrlOrPath) + "_" + profile.Name + Path.GetExtension(imageUrlOrPath);
+            // Example: "a.jpg" with the profile "small" gives "a_small.jpg"; the overload without
+            // an extension keeps the original one.
+            var imageFileName = Path.GetFileNameWithoutExtension(imageUrlOrPath) + "_" + profile.Name + extension;
 
             return imageFileName;
         }
