@@ -111,10 +111,10 @@ namespace GALREVAN.News.Business
                     List<RoleModel> listRoles = new List<RoleModel>();
                     foreach (var actorRole in actor.ListRoles)
                     {
-                        foreach (var role1 in roles)
-                            if (role1.Code == actorRole)
+                        foreach (var roleModel in roles)
+                            if (roleModel.Code == actorRole)
                             {
-                                listRoles.Add(role1);
+                                listRoles.Add(roleModel);
                             }
                     }
                     role = listRoles.SingleOrDefault(x => x.ParentId.HasValue) ?? role;

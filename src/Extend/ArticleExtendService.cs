@@ -88,19 +88,19 @@ namespace GALREVAN.News.Business.Extend
                 }
 
                
-                var dt = await _articleRepository.SaveAsync(applicationId, article, createNewWorkContentVersion ,actor);
+                var savedArticle = await _articleRepository.SaveAsync(applicationId, article, createNewWorkContentVersion ,actor);
                 // Only a true flag adds the IsHotFixed field. False or null adds nothing.
                 if(article.IsHotFixed != null)
                 {
                     if (article.IsHotFixed.Value == true)
                     {
-                        if(dt.MetadataContentObj == null)
+                        if(savedArticle.MetadataContentObj == null)
                         {
-                            dt.MetadataContentObj = new List<MetaField>();
+                            savedArticle.MetadataContentObj = new List<MetaField>();
                         }
                         // The field is added to the returned model after SaveAsync, so it appears
                         // in the response but is not part of this save.
-                        dt.MetadataContentObj.Add(new Framework.Entities.Metadata.MetaField
+                        savedArticle.MetadataContentObj.Add(new Framework.Entities.Metadata.MetaField
                         {
                             FieldName = "IsHotFixed",
                             FieldValues = article.IsHotFixed.Value.ToString()
@@ -108,7 +108,7 @@ namespace GALREVAN.News.Business.Extend
                     }
                 }
 
-                result.Add(dt);
+                result.Add(savedArticle);
             }
 
             return result;

@@ -44,12 +44,12 @@ public class GenerateHtmlInterceptorBase
         {
             // Plain concatenation, so CacheQueryParams must start the query string and
             // extraQueryParams must start with "&".
-            var url1 = portalSettings.CacheHost + url + portalSettings.CacheQueryParams + extraQueryParams;
+            var fullUrl = portalSettings.CacheHost + url + portalSettings.CacheQueryParams + extraQueryParams;
 
             try
             {
                 var httpRequestMessage = new HttpRequestMessage(HttpMethod.Post,
-                    url1);
+                    fullUrl);
                 var content = new StringContent(bodyRequest, Encoding.UTF8, "application/json");
                 httpRequestMessage.Content = content;
                 // The caching server tells tenants apart by this header.
@@ -72,12 +72,12 @@ public class GenerateHtmlInterceptorBase
         if (!string.IsNullOrEmpty(portalSettings.CacheHost) &&
             !string.IsNullOrEmpty(portalSettings.CacheQueryParams))
         {
-            var url1 = portalSettings.CacheHost + url + portalSettings.CacheQueryParams;
+            var fullUrl = portalSettings.CacheHost + url + portalSettings.CacheQueryParams;
 
             try
             {
                 var httpRequestMessage = new HttpRequestMessage(HttpMethod.Delete,
-                    url1);
+                    fullUrl);
                 var content = new StringContent(bodyRequest, Encoding.UTF8, "application/json");
                 httpRequestMessage.Content = content;
                 httpRequestMessage.Headers.Add("X-ApplicationId", applicationId.ToString());
@@ -97,12 +97,12 @@ public class GenerateHtmlInterceptorBase
         if (!string.IsNullOrEmpty(portalSettings.CacheHost) &&
             !string.IsNullOrEmpty(portalSettings.CacheQueryParams))
         {
-            var url1 = portalSettings.CacheHost + url + portalSettings.CacheQueryParams;
+            var fullUrl = portalSettings.CacheHost + url + portalSettings.CacheQueryParams;
 
             try
             {
                 var httpRequestMessage = new HttpRequestMessage(HttpMethod.Get,
-                    url1);
+                    fullUrl);
                 httpRequestMessage.Headers.Add("X-ApplicationId", applicationId.ToString());
 
                 var response = await _httpClient.SendAsync(httpRequestMessage);

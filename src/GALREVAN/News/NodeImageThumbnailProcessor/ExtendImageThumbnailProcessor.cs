@@ -63,10 +63,10 @@ namespace GALREVAN.News.NodeImageThumbnailProcessor
                         // Segments of outputPath that are also segments of the root are dropped and
                         // the rest appended to the root. For root "C:\out" and "C:\out\news\2020",
                         // "C:" and "out" are dropped, giving "C:\out\news\2020".
-                        var s = outputPath.Split(Path.DirectorySeparatorChar, StringSplitOptions.None);
+                        var outputSegments = outputPath.Split(Path.DirectorySeparatorChar, StringSplitOptions.None);
                         var output = _configuration.OutputFolder;
 
-                        foreach (var item in s.Where(x => !rootpath.Split(Path.DirectorySeparatorChar).Contains(x)))
+                        foreach (var item in outputSegments.Where(x => !rootpath.Split(Path.DirectorySeparatorChar).Contains(x)))
                         { 
                         
                             output = System.IO.Path.Combine(output, item);
@@ -201,13 +201,13 @@ namespace GALREVAN.News.NodeImageThumbnailProcessor
             }))
             {
 
-                IImageEncoder jpgEncoder;
+                IImageEncoder encoder;
                 // The encoder follows the file extension, not the content: only names containing
                 // "gif" stay GIF, and everything else is written as JPEG data at the profile
                 // quality, whatever the extension says.
                 if (System.IO.Path.GetExtension(imageUrlOrPath).ToLower().Contains("gif"))
                 {
-                    jpgEncoder = new GifEncoder
+                    encoder = new GifEncoder
                     {
                         Quantizer = new OctreeQuantizer(),
                         ColorTableMode = GifColorTableMode.Global
@@ -215,7 +215,7 @@ namespace GALREVAN.News.NodeImageThumbnailProcessor
                 }
                 else
                 {
-                    jpgEncoder = new JpegEncoder
+                    encoder = new JpegEncoder
                     {
                         Quality = profile.ImageQuality,
                     };
@@ -224,11 +224,11 @@ namespace GALREVAN.News.NodeImageThumbnailProcessor
                 var fileName = BuildThumbnailFileName(imageUrlOrPath, profile);
 
                 var rootpath = _configuration.OutputFolder;
-                var s = outputPath.Split(Path.DirectorySeparatorChar, StringSplitOptions.None);
+                var outputSegments = outputPath.Split(Path.DirectorySeparatorChar, StringSplitOptions.None);
                 var output = _configuration.OutputFolder;
                 // Same folder mapping as in GenerateThumbnailsAsync, so the thumbnails and the
                 // saved original land in the same folder.
-                foreach (var item in s.Where(x => !rootpath.Split(Path.DirectorySeparatorChar).Contains(x)))
+                foreach (var item in outputSegments.Where(x => !rootpath.Split(Path.DirectorySeparatorChar).Contains(x)))
                 {
 
                     output = System.IO.Path.Combine(output, item);
@@ -246,7 +246,7 @@ namespace GALREVAN.News.NodeImageThumbnailProcessor
 
                 try
                 {
-                    await thumb.SaveAsync(fileFullPath, jpgEncoder);
+                    await thumb.SaveAsync(fileFullPath, encoder);
                 }
                 catch (Exception ex)
                 {
