@@ -115,8 +115,8 @@ namespace GALREVAN.News.Business
             {
                 Code = crawlModel.FolderCode
             };
-            var createNodeIfNotExit = await _nodeService.CreateNodeByCodeIfNotExist(applicationId, nodeCreateIfNotExistRequestModel, user);
-            if (createNodeIfNotExit != null)
+            var createNodeIfNotExist = await _nodeService.CreateNodeByCodeIfNotExist(applicationId, nodeCreateIfNotExistRequestModel, user);
+            if (createNodeIfNotExist != null)
             {
                 var node = await _nodeService.FindByCodeAsync(applicationId, crawlModel.FolderCode);
                 if (node != null)

@@ -242,10 +242,10 @@ namespace GALREVAN.News.Business.Extend
                 // lock values.
                 await _metadataService.SaveAsync(applicationId, metadata, actor);
 
-                var artcicle = await _articleRepository.FindAsync(applicationId, id);
-                if(artcicle != null)
+                var article = await _articleRepository.FindAsync(applicationId, id);
+                if(article != null)
                 {
-                    await _articleIndexer.Index(applicationId, artcicle);
+                    await _articleIndexer.Index(applicationId, article);
                 }
 
                 
@@ -280,10 +280,10 @@ namespace GALREVAN.News.Business.Extend
 
         public async Task HandleLockLogging(Guid applicationId,StringBuilder textMess, Guid Id,RequestUser actor)
         {
-            var artcicle = await _articleRepository.FindAsync(applicationId, Id);
+            var article = await _articleRepository.FindAsync(applicationId, Id);
             // Swaps the article id in the message for its title so the activity log is readable.
             // An unknown article keeps its id in the message.
-            if (artcicle != null) textMess.Replace(Id.ToString(),artcicle.Title);
+            if (article != null) textMess.Replace(Id.ToString(),article.Title);
             var typeTracking = "Quản trị Tin Bài";
 
             await _loggingService.TrackEventAsync(applicationId, actor, textMess.ToString(), typeTracking);
@@ -407,10 +407,10 @@ namespace GALREVAN.News.Business.Extend
 
                 // This save overload also takes the article id, unlike the one used in LockAsync.
                 await _metadataService.SaveAsync(applicationId, id, metadata, actor);
-                var artcicle = await _articleRepository.FindAsync(applicationId, id);
-                if (artcicle != null)
+                var article = await _articleRepository.FindAsync(applicationId, id);
+                if (article != null)
                 {
-                    await _articleIndexer.Index(applicationId, artcicle);
+                    await _articleIndexer.Index(applicationId, article);
                 }
                 stringBuilderContent.Append($"Mở khóa Tin bài {id} - Bởi {actor.UserName} - Lúc: {DateTime.UtcNow}");
 

@@ -21,7 +21,7 @@ namespace GALREVAN.News.Business.Helper
         /// <summary>
         /// Returns how long until startTime, measured against UtcNow, so startTime must be in UTC.
         /// </summary>
-        public static double CaculatePublishDelayTime(DateTime startTime, string unit)
+        public static double CalculatePublishDelayTime(DateTime startTime, string unit)
         {
             var result = unit switch
             {

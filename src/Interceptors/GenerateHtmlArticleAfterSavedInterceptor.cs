@@ -68,7 +68,7 @@ namespace GALREVAN.News.Business.Interceptors
                 {
                     if (updatedNodeEntity.PublishStartDate.HasValue)
                     {
-                        double jobseconds = NewHelper.CaculatePublishDelayTime(updatedNodeEntity.PublishStartDate.Value, "seconds");
+                        double jobseconds = NewHelper.CalculatePublishDelayTime(updatedNodeEntity.PublishStartDate.Value, "seconds");
 
                         // Hangfire serializes the lambda's arguments into job storage, so the
                         // models passed here must stay JSON-serializable and the job runs against
@@ -78,7 +78,7 @@ namespace GALREVAN.News.Business.Interceptors
 
                     if (updatedNodeEntity.PublishEndDate.HasValue)
                     {
-                        double jobseconds = NewHelper.CaculatePublishDelayTime(updatedNodeEntity.PublishEndDate.Value, "seconds");
+                        double jobseconds = NewHelper.CalculatePublishDelayTime(updatedNodeEntity.PublishEndDate.Value, "seconds");
 
                         // A second run at the end date rebuilds the pages again once the article
                         // drops out of the publish window; both jobs can be scheduled for one
@@ -92,7 +92,7 @@ namespace GALREVAN.News.Business.Interceptors
                     // article goes from published to unpublished.
                     if (oldNodeEntity.IsPublish == true)
                     {
-                        await DeteleCacheHtml(applicationId, updatedNodeEntity);
+                        await DeleteCacheHtml(applicationId, updatedNodeEntity);
                     }
                     
                     // Runs immediately, so the home and category pages stop listing the article
@@ -102,7 +102,7 @@ namespace GALREVAN.News.Business.Interceptors
             }
         }
 
-        public async Task DeteleCacheHtml(Guid applicationId, ArticleBaseModel updateEntity)
+        public async Task DeleteCacheHtml(Guid applicationId, ArticleBaseModel updateEntity)
         {
             var portalSettings = await _portalSettingService.GetPortalSetting(applicationId);
 
@@ -151,12 +151,12 @@ namespace GALREVAN.News.Business.Interceptors
                     }
                 }
 
-                #region Render Hompage
+                #region Render Homepage
                 if (!string.IsNullOrEmpty(portalSettings.HomePageUrl))
                 {
                     BackgroundJob.Enqueue(() => ActionRequest(portalSettings.HomePageUrl, applicationId, portalSettings));
                 }
-                #endregion Render Hompage
+                #endregion Render Homepage
 
                 #region Render category pages
                 if (categoryCodes.Count > 0)

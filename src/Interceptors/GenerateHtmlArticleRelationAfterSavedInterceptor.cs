@@ -57,7 +57,7 @@ namespace GALREVAN.News.Business.Interceptors
                 {
                     // A past date gives a delay of 0, so the job runs at once. Relations with no
                     // start or end date add no job.
-                    var exeTimeStart = NewHelper.CaculatePublishDelayTime(articleCategoryRelationEntity.PublishStartDate.Value, "seconds");
+                    var exeTimeStart = NewHelper.CalculatePublishDelayTime(articleCategoryRelationEntity.PublishStartDate.Value, "seconds");
 
                     if (!collectionDateTimeExecution.TryGetValue(exeTimeStart, out var list))
                     {
@@ -71,7 +71,7 @@ namespace GALREVAN.News.Business.Interceptors
 
                 if (articleCategoryRelationEntity.PublishEndDate.HasValue)
                 {
-                    var exeTimeEnd = NewHelper.CaculatePublishDelayTime(articleCategoryRelationEntity.PublishEndDate.Value, "seconds");
+                    var exeTimeEnd = NewHelper.CalculatePublishDelayTime(articleCategoryRelationEntity.PublishEndDate.Value, "seconds");
 
                     if (!collectionDateTimeExecution.TryGetValue(exeTimeEnd, out var list))
                     {

@@ -104,7 +104,7 @@ namespace GALREVAN.News.NodeImageThumbnailProcessor
 
                 var imageBytes = await response.Content.ReadAsByteArrayAsync();
 
-                // Convert jpg file into png format because image sharp can't check resolutiion
+                // Convert jpg file into png format because image sharp can't check resolution
                 if (contentType == "image/jpeg" || contentType == "image/jpg")
                 {
                     // JPEG responses are re-encoded to PNG in memory. The thumbnail encoder is
