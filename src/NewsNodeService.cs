@@ -139,8 +139,8 @@ public class NewsNodeService : NodeService
         var userYearName = today.Year.ToString();
         var userYearId = GuidUtils.GenerateGuidFromString($"Default-{applicationId}-{userYearCode}");
 
-        var nodeFindTime = await FindAsync(applicationId, userYearId);
-        if (nodeFindTime == null)
+        var nodeYearFind = await FindAsync(applicationId, userYearId);
+        if (nodeYearFind == null)
         {
             nodeYear = NodeUtils.CreateDefaultNode(applicationId,
                 userYearId,
@@ -153,7 +153,7 @@ public class NewsNodeService : NodeService
         }
         else
         {
-            nodeYear = nodeFindTime.AutoMap<NodeFullResponseModel, NodeEntity>();
+            nodeYear = nodeYearFind.AutoMap<NodeFullResponseModel, NodeEntity>();
         }
 
         var nodeMonth = new NodeEntity();
@@ -162,8 +162,8 @@ public class NewsNodeService : NodeService
         var userMonthCode = userYearCode + "-" + monthOfNow;
         var userMonthName = today.Year + "-" + monthOfNow;
         var userMonthId = GuidUtils.GenerateGuidFromString($"Default-{applicationId}-{userMonthCode}");
-        var nodeTimeFind = await FindAsync(applicationId, userMonthId);
-        if (nodeTimeFind == null)
+        var nodeMonthFind = await FindAsync(applicationId, userMonthId);
+        if (nodeMonthFind == null)
         {
             nodeMonth = NodeUtils.CreateDefaultNode(applicationId,
                 userMonthId,
@@ -177,10 +177,10 @@ public class NewsNodeService : NodeService
             return await SaveAsync(applicationId, nodeMonth, actor);
         }
 
-        nodeMonth = nodeTimeFind.AutoMap<NodeFullResponseModel, NodeEntity>();
+        nodeMonth = nodeMonthFind.AutoMap<NodeFullResponseModel, NodeEntity>();
 
         // Returns the month folder found by id, not the node with the requested code.
-        return nodeTimeFind;
+        return nodeMonthFind;
     }
 
     /// <summary>

@@ -278,12 +278,12 @@ namespace GALREVAN.News.Business.Extend
             }
         }
 
-        public async Task HandleLockLogging(Guid applicationId,StringBuilder textMess, Guid Id,RequestUser actor)
+        public async Task HandleLockLogging(Guid applicationId,StringBuilder textMess, Guid id,RequestUser actor)
         {
-            var article = await _articleRepository.FindAsync(applicationId, Id);
+            var article = await _articleRepository.FindAsync(applicationId, id);
             // Swaps the article id in the message for its title so the activity log is readable.
             // An unknown article keeps its id in the message.
-            if (article != null) textMess.Replace(Id.ToString(),article.Title);
+            if (article != null) textMess.Replace(id.ToString(),article.Title);
             var typeTracking = "Quản trị Tin Bài";
 
             await _loggingService.TrackEventAsync(applicationId, actor, textMess.ToString(), typeTracking);

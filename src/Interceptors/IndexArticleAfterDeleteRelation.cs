@@ -35,12 +35,12 @@ namespace GALREVAN.News.Business.Interceptors
             _articleRepository = articleRepository;
         }
         
-        public async Task Intercept(Guid applicationId, IEnumerable<ArticleObjectRelationResponseModel> ArticleRelationModel,
+        public async Task Intercept(Guid applicationId, IEnumerable<ArticleObjectRelationResponseModel> articleRelationModel,
             RequestUser actor)
         {
             // Select is deferred, so Any and the repository query each enumerate the incoming
             // links again.
-            IEnumerable<Guid> listArticleId = ArticleRelationModel.Select(x => x.ArticleId);
+            IEnumerable<Guid> listArticleId = articleRelationModel.Select(x => x.ArticleId);
             if (listArticleId != null && listArticleId.Any())
             {
                 // Loads the articles named by the removed links and queues them for indexing, so

@@ -33,12 +33,12 @@ namespace GALREVAN.News.Business.Interceptors
             Order = order;
         }
         
-        public async Task Intercept(Guid applicationId, IEnumerable<ArticleObjectRelationResponseModel> oldNodeEntity,
-            IEnumerable<ArticleObjectRelationResponseModel> updatedNodeEntity, RequestUser actor)
+        public async Task Intercept(Guid applicationId, IEnumerable<ArticleObjectRelationResponseModel> oldArticleObjectRelation,
+            IEnumerable<ArticleObjectRelationResponseModel> updatedArticleObjectRelation, RequestUser actor)
         {
             // Only the saved links count; articles that appear only in the old links are not
             // reindexed.
-            IEnumerable<Guid> listArticleId = updatedNodeEntity.Select(x => x.ArticleId);
+            IEnumerable<Guid> listArticleId = updatedArticleObjectRelation.Select(x => x.ArticleId);
             // An empty save skips both the article query and the background job.
             if (listArticleId != null && listArticleId.Any())
             {

@@ -12,15 +12,15 @@ namespace GALREVAN.News.Business.Interceptors
     /// </summary>
     public class NotificationArticleAfterPatchStateSavedInterceptor : IArticleAfterSavedInterceptor
     {
-        private readonly IArticleCommunicationService _commonService;
+        private readonly IArticleCommunicationService _communicationService;
         
         /// <summary>
         /// Order value used to sequence this among the other article interceptors.
         /// </summary>
         public int Order { get; set; } = 100;
-        public NotificationArticleAfterPatchStateSavedInterceptor(IArticleCommunicationService commonService)
+        public NotificationArticleAfterPatchStateSavedInterceptor(IArticleCommunicationService communicationService)
         {
-            _commonService = commonService;
+            _communicationService = communicationService;
         }
 
         public virtual async Task Intercept(Guid applicationId, ArticleBaseModel? oldNodeEntity, ArticleBaseModel? updatedNodeEntity, RequestUser actor)
@@ -42,7 +42,7 @@ namespace GALREVAN.News.Business.Interceptors
         [DisableMultipleQueuedItemsFilter]
         public virtual async Task InterceptJob(Guid applicationId, ArticleBaseModel? model, RequestUser actor)
         {
-            BackgroundJob.Enqueue(() => _commonService.HandleCommunication(applicationId, model, actor, ActionTypeEnum.Notification));
+            BackgroundJob.Enqueue(() => _communicationService.HandleCommunication(applicationId, model, actor, ActionTypeEnum.Notification));
         }
     }
 }

@@ -13,16 +13,16 @@ namespace GALREVAN.News.Business.Interceptors
     public class SendEmailArticleAfterPatchStateSaveInterceptor : IArticleAfterSavedInterceptor
     {
         
-        private readonly IArticleCommunicationService _commonService;
+        private readonly IArticleCommunicationService _communicationService;
         
         /// <summary>
         /// Order 127 places this after the notification interceptor at order 100.
         /// </summary>
         public int Order { get; set; } = 127;
         
-        public SendEmailArticleAfterPatchStateSaveInterceptor(IArticleCommunicationService commonService)
+        public SendEmailArticleAfterPatchStateSaveInterceptor(IArticleCommunicationService communicationService)
         {
-            _commonService = commonService;
+            _communicationService = communicationService;
         }
 
         public virtual async Task Intercept(Guid applicationId, ArticleBaseModel? oldNodeEntity, ArticleBaseModel? updatedNodeEntity, RequestUser actor)
@@ -39,7 +39,7 @@ namespace GALREVAN.News.Business.Interceptors
         [DisableMultipleQueuedItemsFilter]
         public virtual async Task InterceptJob(Guid applicationId, ArticleBaseModel? model, RequestUser actor)
         {
-            BackgroundJob.Enqueue(() => _commonService.HandleCommunication(applicationId, model, actor, ActionTypeEnum.Email));
+            BackgroundJob.Enqueue(() => _communicationService.HandleCommunication(applicationId, model, actor, ActionTypeEnum.Email));
         }
     }
 }

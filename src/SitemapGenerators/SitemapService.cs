@@ -65,7 +65,7 @@ public class SitemapService : ISitemapService
     {
         XNamespace ns = "http://www.sitemaps.org/schemas/sitemap/0.9";
         // The root sitemap is a sitemap index of the child sitemap files.
-        XElement urlset = new XElement(ns + "sitemapindex");
+        XElement sitemapIndex = new XElement(ns + "sitemapindex");
         List<string> listNeededSiteMapUri = new List<string>();
         listNeededSiteMapUri.Add("/sitemaps/categories.xml");
         // With no month file written in this run, the index still links categories.xml.
@@ -79,16 +79,16 @@ public class SitemapService : ISitemapService
 
         foreach (var item in listNeededSiteMapUri)
         {
-            XElement url = new XElement(ns + "sitemap",
+            XElement sitemap = new XElement(ns + "sitemap",
                 new XElement(ns + "loc", (_domain + item)),
                 new XElement(ns + "lastmod", DateTime.UtcNow.ToString("yyyy-MM-dd"))
             );
-            urlset.Add(url);
+            sitemapIndex.Add(sitemap);
         }
 
         XDocument sitemapDocument = new XDocument(
             new XDeclaration("1.0", "utf-8", "yes"),
-            urlset
+            sitemapIndex
         );
         var filePath = Path.Combine(_wwwrootShare, "sitemap.xml");
         // File.Delete does not throw when the file is missing, so a first run works.
