@@ -259,8 +259,7 @@ namespace GALREVAN.News.Business
 
         public virtual async Task<string> GenerateEmailBody(StringBuilder msg, ArticleBaseModel article, Guid id)
         {
-            var host = Host;
-            var urlArticle = $"{host}/#/portal-management/news-article/workflow/by-me?id={id}";
+            var urlArticle = $"{Host}/#/portal-management/news-article/workflow/by-me?id={id}";
             string body = File.ReadAllText(Path.Combine(_webHostEnvironment.WebRootPath, "_EmailTemplate.html"))
                     .Replace("@Model.Content", msg.ToString())
                     .Replace("@Model.URL", urlArticle)

@@ -96,14 +96,14 @@ namespace GALREVAN.News.Business
                 || (b[0] == 169 && b[1] == 254)
                 || (b[0] == 100 && b[1] >= 64 && b[1] <= 127));
         }
-        Microsoft.AspNetCore.Http.IFormFile ConvertToIFormFile(byte[] fileBytes, string fileName)
+        IFormFile ConvertToIFormFile(byte[] fileBytes, string fileName)
         {
             var stream = new MemoryStream(fileBytes);
 
             // Tạo đối tượng IFormFile
-            return new Microsoft.AspNetCore.Http.FormFile(stream, 0, fileBytes.Length, "name", fileName)
+            return new FormFile(stream, 0, fileBytes.Length, "name", fileName)
             {
-                Headers = new Microsoft.AspNetCore.Http.HeaderDictionary(),
+                Headers = new HeaderDictionary(),
                 ContentDisposition = $"form-data; filename=\"{fileName}\"",
                 ContentType = "application/octet-stream"
             };

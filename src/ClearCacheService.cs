@@ -50,12 +50,7 @@ namespace GALREVAN.News.Business
                         {
                             break;
                         }
-                        var data = urls.Content;
-                        if (data is null)
-                        {
-                            break;
-                        }
-                        foreach (var x in data) await ActionRequest(x.Uri, appId);
+                        foreach (var x in urls.Content) await ActionRequest(x.Uri, appId);
 
                         break;
                     case "homepage":
@@ -79,7 +74,7 @@ namespace GALREVAN.News.Business
             {
                 var fullUrl = portalSetting.CacheHost + url + portalSetting.CacheQueryParams;
                 var cacheKey = "html-cache-" + GuidUtils.GenerateGuid(fullUrl);
-                var cacheExpires = "5";
+                var cacheExpires = 5;
 
                 try
                 {
@@ -91,7 +86,7 @@ namespace GALREVAN.News.Business
                     Console.WriteLine("Hoàn thành cache URL:" + response.StatusCode.ToString());
 
                     string htmlResult = await response.Content.ReadAsStringAsync();
-                    await _cacheService.Set(cacheKey, htmlResult, 1, Convert.ToInt32(cacheExpires));
+                    await _cacheService.Set(cacheKey, htmlResult, 1, cacheExpires);
                 }
                 catch (TaskCanceledException ex)
                 {

@@ -24,10 +24,10 @@ namespace GALREVAN.News.Business.Extend
         private readonly IArticleRepository _articleRepository;
         private readonly ICategoryRepository _categoryRepository;
         private readonly IMetadataService _metadataService;
-        readonly GALREVAN.Dictionary.SystemParameters.Business.ISysParamService _sysParamService;
-        readonly GALREVAN.Framework.Logging.ILoggingService _loggingService;
-        readonly GALREVAN.NewsMng.SearchBusiness.IArticleIndexer _articleIndexer;
-        readonly GALREVAN.SearchService.Business.ISearchObjectService<ArticleBaseModel> _searchObjectArticleService;
+        private readonly ISysParamService _sysParamService;
+        private readonly ILoggingService _loggingService;
+        private readonly IArticleIndexer _articleIndexer;
+        private readonly ISearchObjectService<ArticleBaseModel> _searchObjectArticleService;
 
         public ArticleExtendService(IArticleRepository articleRepository,
             IArticleModelFactory articleModelFactory,
@@ -100,7 +100,7 @@ namespace GALREVAN.News.Business.Extend
                         }
                         // The field is added to the returned model after SaveAsync, so it appears
                         // in the response but is not part of this save.
-                        savedArticle.MetadataContentObj.Add(new Framework.Entities.Metadata.MetaField
+                        savedArticle.MetadataContentObj.Add(new MetaField
                         {
                             FieldName = "IsHotFixed",
                             FieldValues = article.IsHotFixed.Value.ToString()

@@ -67,7 +67,7 @@ namespace GALREVAN.News.Business.Extend
 
             if (q.IsFavorite != null)
             {
-                query = query.Where(x => x.IsFavorite == (bool?)q.IsFavorite);
+                query = query.Where(x => x.IsFavorite == q.IsFavorite);
             }
 
             var sortProperty = string.Empty;

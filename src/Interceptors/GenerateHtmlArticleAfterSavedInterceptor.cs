@@ -189,7 +189,7 @@ namespace GALREVAN.News.Business.Interceptors
             catch (TaskCanceledException err)
             {
                 var errMessage = err.Message;
-                var action = $@"GenerateHtml {nameof(GenerateHtmlArticleAfterSavedInterceptor)} Job";
+                var action = $"GenerateHtml {nameof(GenerateHtmlArticleAfterSavedInterceptor)} Job";
                 var message = NewHelper.BuildLoggingMsg(errMessage, action);
 
                 await _loggingService.TrackEventAsync(applicationId,

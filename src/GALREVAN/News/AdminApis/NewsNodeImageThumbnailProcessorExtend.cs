@@ -57,7 +57,7 @@ namespace GALREVAN.News.AdminApis
                 {
                     relativePath = relativePath.Replace(Path.DirectorySeparatorChar + "user-blob", "").TrimStart(Path.DirectorySeparatorChar);
                 }
-                fullPath = Path.Combine(@_thumbnailConfiguration.OutputFolder.Replace('/', Path.DirectorySeparatorChar), relativePath);
+                fullPath = Path.Combine(_thumbnailConfiguration.OutputFolder.Replace('/', Path.DirectorySeparatorChar), relativePath);
             }
             else
             {
@@ -76,7 +76,7 @@ namespace GALREVAN.News.AdminApis
                     return await _imageThumbnailProcessor.GenerateThumbnailsAsync(imgUrl, fullPath);
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 _logger.LogError(ex, "Cannot generate thumb image using image url " + imgUrl + ".");
                 return new List<string>();

@@ -69,7 +69,7 @@ namespace GALREVAN.News.NodeImageThumbnailProcessor
                         foreach (var item in outputSegments.Where(x => !rootpath.Split(Path.DirectorySeparatorChar).Contains(x)))
                         { 
                         
-                            output = System.IO.Path.Combine(output, item);
+                            output = Path.Combine(output, item);
                         }
 
                         var imgSave = Path.Combine(output, Path.GetFileNameWithoutExtension(imageUrl) + Path.GetExtension(imageUrl));
@@ -205,7 +205,7 @@ namespace GALREVAN.News.NodeImageThumbnailProcessor
                 // The encoder follows the file extension, not the content: only names containing
                 // "gif" stay GIF, and everything else is written as JPEG data at the profile
                 // quality, whatever the extension says.
-                if (System.IO.Path.GetExtension(imageUrlOrPath).ToLower().Contains("gif"))
+                if (Path.GetExtension(imageUrlOrPath).ToLower().Contains("gif"))
                 {
                     encoder = new GifEncoder
                     {
@@ -231,10 +231,10 @@ namespace GALREVAN.News.NodeImageThumbnailProcessor
                 foreach (var item in outputSegments.Where(x => !rootpath.Split(Path.DirectorySeparatorChar).Contains(x)))
                 {
 
-                    output = System.IO.Path.Combine(output, item);
+                    output = Path.Combine(output, item);
                 }
 
-                var fileFullPath = System.IO.Path.Combine(output, fileName);
+                var fileFullPath = Path.Combine(output, fileName);
                 // Both the folder and the final file are checked, because the file name comes from
                 // the caller's URL or path.
                 if (!IsInsideFolder(_configuration.OutputFolder, output) || !IsInsideFolder(_configuration.OutputFolder, fileFullPath))
