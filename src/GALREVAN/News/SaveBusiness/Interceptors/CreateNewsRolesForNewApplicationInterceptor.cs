@@ -35,11 +35,11 @@ namespace GALREVAN.News.SaveBusiness.Interceptors
             if (oldApplication != null)
                 return;
 
-            var _applicationId = updatedApplication.Id;
+            var applicationId = updatedApplication.Id;
             // Roles come from the "roles" import file resolved by the base class for the current
             // environment.
-            var _filePath = CreatePathFileImport("roles");
-            await _roleImportExportService.ImportJsonRoles(_applicationId, _filePath);
+            var filePath = CreatePathFileImport("roles");
+            await _roleImportExportService.ImportJsonRoles(applicationId, filePath);
         }
     }
 }
