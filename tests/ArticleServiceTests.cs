@@ -30,17 +30,24 @@ public class ArticleServiceTests(PlatformHost host)
         return (await host.Get<IArticleCategoryRelationRepository>().GetByArticleAsync(appId, articleId)).Select(x => x.ObjectCode).ToList();
     }
 
-    [Fact]
-    public async Task SaveArticlesNodes_AddsTheParentCategoryRelationOnceAndReportsHotFix()
+    /// <summary>Saves "bong-da" under the parent "the-thao" (id parentId).</summary>
+    private CategoryBaseModel SaveFootballCategory(Guid appId, Guid parentId)
     {
-        var appId = Guid.NewGuid();
-        var parentId = Guid.NewGuid();
         var category = new CategoryBaseModel
         {
             Id = Guid.NewGuid(), ParentId = parentId, Code = "bong-da", Type = "news-category",
             CompleteCode = "tin-tuc/the-thao/bong-da", CompleteName = "Tin tức/Thể thao/Bóng đá", CompletePath = $"root/{parentId}/self"
         };
         host.Get<InMemoryCategoryRepository>().Save(appId, category);
+        return category;
+    }
+
+    [Fact]
+    public async Task SaveArticlesNodes_AddsTheParentCategoryRelationOnceAndReportsHotFix()
+    {
+        var appId = Guid.NewGuid();
+        var parentId = Guid.NewGuid();
+        var category = SaveFootballCategory(appId, parentId);
         var article = Article(category);
         article.IsHotFixed = true;
         var service = host.Get<IArticleService>();
@@ -77,12 +84,7 @@ public class ArticleServiceTests(PlatformHost host)
     {
         var appId = Guid.NewGuid();
         var parentId = Guid.NewGuid();
-        var category = new CategoryBaseModel
-        {
-            Id = Guid.NewGuid(), ParentId = parentId, Code = "bong-da", Type = "news-category",
-            CompleteCode = "tin-tuc/the-thao/bong-da", CompleteName = "Tin tức/Thể thao/Bóng đá", CompletePath = $"root/{parentId}/self"
-        };
-        host.Get<InMemoryCategoryRepository>().Save(appId, category);
+        var category = SaveFootballCategory(appId, parentId);
         var byId = new ArticleUpdateRequestModel { Id = Guid.NewGuid(), Title = "Theo id", IsBuildRelationForParent = true, MainCategoryId = category.Id, ObjectRelations = null! };
         var unflagged = Article(category);
         unflagged.MainCategoryId = category.Id;
